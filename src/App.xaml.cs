@@ -99,6 +99,10 @@ namespace JoinNotes_ExportNotes
           }
         } catch (Exception ex) {
           Trace.WriteLine(ex.Message, "* " + ex.Source);
+          // A note that can't be read is an export failure, unless the Save dialog was cancelled.
+          if (OutputPath != null) {
+            throw;
+          }
         }
 
         // 先頭パラグラフをタイトルにする
@@ -113,7 +117,7 @@ namespace JoinNotes_ExportNotes
           }
         }
 
-        // This covers a note with no paragraph, including one whose RTF failed to load.
+        // This covers a note with no paragraph.
         if (title == null) {
           title = Path.GetFileNameWithoutExtension(InputPath);
         }
@@ -154,9 +158,8 @@ namespace JoinNotes_ExportNotes
                         + " (" + ex.GetType().Name + ")\n"
                         + ex.Source + "\n"
                         + ex.StackTrace);
+        return 14;  // export failed
       }
-      // Exceptions caught by the outer handler are shown in a message box but still end with code
-      // 0, so only codes 11, 12 and 13 report failure.
       return 0;
     }
     /// <summary>
@@ -228,9 +231,9 @@ namespace JoinNotes_ExportNotes
           encoder.Frames.Add(BitmapFrame.Create((BitmapSource)image.Source));
           encoder.Save(stream);
         }
-        // EscapeUriString percent-encodes characters like spaces, so "my note.files" becomes
-        // "my%20note.files" in the link.
-        writer.Write("<img src=\"" + System.Uri.EscapeUriString("./" + ResourceDirectoryName + "/" + inputFilename) + "\" />");
+        // EscapeDataString percent-encodes characters like spaces, '#' and '?', so "my note.files"
+        // becomes "my%20note.files" in the link.
+        writer.Write("<img src=\"./" + System.Uri.EscapeDataString(ResourceDirectoryName) + "/" + inputFilename + "\" />");
       } else if (unknown is FlowDocument) {
         var flowDocument = (FlowDocument)unknown;
 
@@ -243,7 +246,7 @@ namespace JoinNotes_ExportNotes
         writer.Write("<head>\n");
         writer.Write("<title>" + System.Net.WebUtility.HtmlEncode(title) + "</title>\n");
         writer.Write("<meta charset=\"utf-8\">\n");
-        writer.Write("<link rel=\"stylesheet\" href=\"./" + Uri.EscapeUriString(ResourceDirectoryName + "/" + StyleFilename) + "\">\n");
+        writer.Write("<link rel=\"stylesheet\" href=\"./" + Uri.EscapeDataString(ResourceDirectoryName) + "/" + StyleFilename + "\">\n");
         writer.Write("</head>\n");
 
         // body
