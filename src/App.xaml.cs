@@ -222,9 +222,9 @@ namespace JoinNotes_ExportNotes
 
         // Names are zero-padded to four digits, such as image0000.jpg and then image0001.jpg. From
         // 10000 onward the number simply grows wider.
-        var inputFilename = "image" + imageNumber.ToString("d4") + ".jpg";
+        var imageFilename = "image" + imageNumber.ToString("d4") + ".jpg";
         imageNumber++;
-        using (FileStream stream = new FileStream(Path.Combine(OutputPath, ResourceDirectoryName, inputFilename), FileMode.Create)) {
+        using (FileStream stream = new FileStream(Path.Combine(OutputPath, ResourceDirectoryName, imageFilename), FileMode.Create)) {
           JpegBitmapEncoder encoder = new JpegBitmapEncoder();
           // The cast throws if the image source is not a BitmapSource. The outer handler then
           // catches it, and the HTML is never written.
@@ -233,7 +233,7 @@ namespace JoinNotes_ExportNotes
         }
         // EscapeDataString percent-encodes characters like spaces, '#' and '?', so "my note.files"
         // becomes "my%20note.files" in the link.
-        writer.Write("<img src=\"./" + System.Uri.EscapeDataString(ResourceDirectoryName) + "/" + inputFilename + "\" />");
+        writer.Write("<img src=\"./" + System.Uri.EscapeDataString(ResourceDirectoryName) + "/" + imageFilename + "\" />");
       } else if (unknown is FlowDocument) {
         var flowDocument = (FlowDocument)unknown;
 
