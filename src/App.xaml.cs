@@ -233,7 +233,7 @@ namespace JoinNotes_ExportNotes
         }
         // EscapeDataString percent-encodes characters like spaces, '#' and '?', so "my note.files"
         // becomes "my%20note.files" in the link.
-        writer.Write("<img src=\"./" + System.Uri.EscapeDataString(ResourceDirectoryName) + "/" + imageFilename + "\" />");
+        writer.Write("<img src=\"./" + Uri.EscapeDataString(ResourceDirectoryName) + "/" + imageFilename + "\" />");
       } else if (unknown is FlowDocument) {
         var flowDocument = (FlowDocument)unknown;
 
